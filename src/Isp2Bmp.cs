@@ -202,6 +202,7 @@ namespace MarsIspHex2Bmp
 			HexInData.RecDataPtr = 0;
 			HexInData.RecData = new byte[ 8*1024*1024 ] ;
 			codeChecksum = 0;
+			line = 0;
 		}
 
 		/// <summary>
@@ -771,6 +772,7 @@ namespace MarsIspHex2Bmp
 			uint PanelWidth = 1920;
 			uint PanelHeight = 1200;
 			string fileName = null;
+			OutBmpFileName = null;
 			
 			if (args.Length != 0) // infomation
 			{ // -- 1a
@@ -787,13 +789,17 @@ namespace MarsIspHex2Bmp
 						PanelHeight = DecStrToUint32(tempstr.Trim(new char[] {'/','P','Y'}));
 					}
 					else if ( fileName == null ){
-						fileName = arg.ToUpper();
+						fileName = arg;
+					}
+					else if ( OutBmpFileName == null ){
+						OutBmpFileName = arg;
 					}
 				} 
+				if ( OutBmpFileName == null ) OutBmpFileName = Path.ChangeExtension(fileName, ".BMP");
 				
 				// Processing input file, format checked
 				// Processing content and format checking
-				if (fileName.EndsWith(".HEX")){
+				if (fileName.ToUpper().EndsWith(".HEX")){
 					try 
 					{ // -- 1b
 						using (StreamReader sr = File.OpenText(fileName))
