@@ -203,6 +203,7 @@ namespace MarsIspHex2Bmp
 			HexInData.RecData = new byte[ 8*1024*1024 ] ;
 			codeChecksum = 0;
 			line = 0;
+			RecType32bit = true;
 		}
 
 		/// <summary>
@@ -316,7 +317,7 @@ namespace MarsIspHex2Bmp
 								else 
 									k = 16;
 
-								if ( (shrinkRec >=k) || ((HexInData.RecStarAddrTmp+RecLoadOffset==0) && (HexInData.LastRecAddr==0)) ) 
+								if ( (shrinkRec >=k) || ((HexInData.RecStarAddrTmp+RecLoadOffset==0) && (HexInData.LastRecAddr==0)) || (HexInData.RecIndx==0) ) 
 								{
 									HexInData.RecIndx ++;
 									HexInData.RecList[HexInData.RecIndx-1].RecStarAddr = HexInData.RecStarAddrTmp + RecLoadOffset;
@@ -796,6 +797,11 @@ namespace MarsIspHex2Bmp
 					}
 				} 
 				if ( OutBmpFileName == null ) OutBmpFileName = Path.ChangeExtension(fileName, ".BMP");
+				if ( fileName == null )
+				{
+					Console.WriteLine("###File Not Found or Cannot Open File### ");
+					return Outbmp;
+				}
 				
 				// Processing input file, format checked
 				// Processing content and format checking

@@ -121,6 +121,11 @@ public unsafe class Isp2BmpTests : IDisposable
 		Assert.Equal(new byte[] { 0x80, 0x02, 0x02, 0x00, 1, 1, 2 }, header.Skip(7).Take(7));
 		Assert.Equal(0, header.Take(14 + 2 * 8 + 1).Sum(x => x) % 256);
 		Assert.Equal(a.Concat(b), DecodeRow(bmp, 2, false).Take(32));
+
+		// A later file with no 02 or 04 record takes the linear layout again.
+		File.WriteAllLines(Path("CODE.HEX"), new[] { Hex(0, 0x0000, a), Hex(0, 0x0020, b), Hex(1, 0) });
+		Assert.Contains("Record Section :         1H", Run(Path("CODE.HEX"), Path("PIC.BMP"), "/PX642"));
+		DecodeRow(File.ReadAllBytes(Path("PIC.BMP")), 2, true);
 	}
 
 	[Fact]
