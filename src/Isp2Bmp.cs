@@ -244,10 +244,10 @@ namespace MarsIspHex2Bmp
 					if ( recovery_en == true )
 					{
 							if ( HexInData.RecList[HexInData.RecIndx].RecSize == m+1) 
-								HexInData.RecList[HexInData.RecIndx].RecStarAddr = (((RecordListStruct)HexInData.RecList[HexInData.RecIndx]).RecStarAddr + ((RecordListStruct)HexInData.RecList[HexInData.RecIndx]).RecSize-1);
+								HexInData.RecList[HexInData.RecIndx].RecStarAddr = (HexInData.RecList[HexInData.RecIndx].RecStarAddr + HexInData.RecList[HexInData.RecIndx].RecSize-1);
 							else
 							{
-								HexInData.RecList[HexInData.RecIndx+1].RecStarAddr = (((RecordListStruct)HexInData.RecList[HexInData.RecIndx]).RecStarAddr + ((RecordListStruct)HexInData.RecList[HexInData.RecIndx]).RecSize-1);
+								HexInData.RecList[HexInData.RecIndx+1].RecStarAddr = (HexInData.RecList[HexInData.RecIndx].RecStarAddr + HexInData.RecList[HexInData.RecIndx].RecSize-1);
 								HexInData.RecList[HexInData.RecIndx].RecSize -= (m+1);
 								HexInData.RecIndx++;
 							}
@@ -297,7 +297,7 @@ namespace MarsIspHex2Bmp
 				// ChkSum checking
 				if ( IsCheckSumCorrect( inputLine ) )
 				{
-					if ( inputLine.Substring(0,(int)HexFileFormat.RECORDMARK_LEN) == ":" )
+					if ( inputLine.Substring((int)HexFileFormat.RECORDMARK_ADDR,(int)HexFileFormat.RECORDMARK_LEN) == ":" )
 					{
 						//decode record length, convert unit to byte, *2
 						RecLen         = HexStrToUint32( inputLine.Substring((int)HexFileFormat.RECLEN_ADDR, (int)HexFileFormat.RECLEN_LEN*2 ));
@@ -401,7 +401,7 @@ namespace MarsIspHex2Bmp
 		{
 			byte chksum=0;
 			for (uint m=0;m<index;m++)
-				chksum+=(byte)(inData[m]);
+				chksum+=inData[m];
 			chksum= (byte)(0x100-chksum);
 			return chksum;
 		}
@@ -738,7 +738,7 @@ namespace MarsIspHex2Bmp
 						binWriter.Flush();
 						binWriter.Close();
 					}
-					Console.WriteLine("Output File Success!",line);
+					Console.WriteLine("Output File Success!");
 					Console.WriteLine("");
 					Console.WriteLine("================ Output Bmpfile Summary ================");
 					Console.WriteLine("File Name: {0}",fname);
@@ -749,7 +749,7 @@ namespace MarsIspHex2Bmp
 			}
 			catch (Exception ) // Mystify all exception
 			{
-				Console.WriteLine("### Failed to Create Output File ###",line);
+				Console.WriteLine("### Failed to Create Output File ###");
 				return false;
 			}
 			return true;
