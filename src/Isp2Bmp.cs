@@ -900,30 +900,30 @@ namespace MarsIspHex2Bmp
 				// File converted to "record structure HexInData"
 				// Output to BMP file
 
-				uint w, h = 1, u32NumPad;
+				uint PicHeight, TotalPicNum = 1, RowDataLen;
 
 				if ( PanelWidth > 1280 ) PanelWidth = 1280;  
 				PanelWidth =  ((PanelWidth-boarderInPixel*2u) & ~0x3u)+boarderInPixel*2u;
 
-				u32NumPad = (PanelWidth-boarderInPixel*2u) * 3 - 4;
-				u32NumPad /= 2;
-				w = HexInData.RecDataPtr/(u32NumPad) + h + boarderInPixel*2u;
-				if ( (HexInData.RecDataPtr % (u32NumPad)) != 0) 
-				w ++;
+				RowDataLen = (PanelWidth-boarderInPixel*2u) * 3 - 4;
+				RowDataLen /= 2;
+				PicHeight = HexInData.RecDataPtr/(RowDataLen) + TotalPicNum + boarderInPixel*2u;
+				if ( (HexInData.RecDataPtr % (RowDataLen)) != 0) 
+				PicHeight ++;
 
-				while ( (w / h) > PanelHeight)  
+				while ( (PicHeight / TotalPicNum) > PanelHeight)  
 				{
-					h++;
-					w ++;
-					w += boarderInPixel*2u;
+					TotalPicNum++;
+					PicHeight ++;
+					PicHeight += boarderInPixel*2u;
 				}
 				
-				if ( w % h != 0) 
-					w = w / h+1;
+				if ( PicHeight % TotalPicNum != 0) 
+					PicHeight = PicHeight / TotalPicNum+1;
 				else
-					w = w / h;
+					PicHeight = PicHeight / TotalPicNum;
 
-				return OutputBmpStruct( (ushort)PanelWidth , (ushort)w , (ushort)h );
+				return OutputBmpStruct( (ushort)PanelWidth , (ushort)PicHeight , (ushort)TotalPicNum );
 			} // -- 1a
 			else
 			{
